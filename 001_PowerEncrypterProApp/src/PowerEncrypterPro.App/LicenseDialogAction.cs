@@ -1,0 +1,11 @@
+namespace PowerEncrypterPro;
+
+internal enum LicenseDialogAction
+{
+    Status,
+    Activate,
+    Refresh,
+    Deactivate,
+    DeviceInformation,
+    Support
+}

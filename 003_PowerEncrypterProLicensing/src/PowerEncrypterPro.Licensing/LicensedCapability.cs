@@ -1,0 +1,13 @@
+namespace PowerEncrypterPro.Licensing;
+
+public enum LicensedCapability
+{
+    EncryptNewFiles,
+    DecryptExistingFiles,
+    AuthenticateEncryptedFiles,
+    CompareEncryptedFiles,
+    RemoveVerifiedRedundantCopies,
+    ReviewRecoveryRecords,
+    RetainOrRemovePartialFiles,
+    AccessProcessingLogs
+}

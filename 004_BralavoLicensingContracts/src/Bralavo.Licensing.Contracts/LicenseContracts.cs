@@ -1,0 +1,27 @@
+namespace Bralavo.Licensing.Contracts;
+
+public enum LicenseState
+{
+    ActivationRequired,
+    Unlicensed,
+    Active,
+    ServiceUnavailable,
+    Revoked,
+    Suspended,
+    DeviceLimitReached,
+    WrongProduct,
+    WrongMajorVersion,
+    InvalidLicense,
+    InvalidSignature,
+    Expired,
+    GracePeriod
+}
+
+public enum ReportKind
+{
+    LicenseInventory,
+    CustomerLicenses,
+    Activations,
+    Products,
+    Audit
+}
