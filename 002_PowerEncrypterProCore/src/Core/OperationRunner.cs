@@ -16,6 +16,95 @@ public sealed class DriveStorageSpaceProvider : IStorageSpaceProvider
     }
 }
 
+/// <summary>Reports the free space available for new files at a path.</summary>
+public interface IStorageSpaceProvider
+{
+    /// <summary>Bytes available to the current user on the volume that holds the path.</summary>
+    long GetAvailableBytes(string path);
+}
+
+/// <summary>Holds originals that are to be replaced by their verified output.</summary>
+public interface ISourceReplacementService
+{
+    /// <summary>Holds the original open and notes its identity before it is processed.</summary>
+    ISourceReplacementGuard Capture(string sourcePath);
+}
+
+/// <summary>One captured original; disposing it releases the file.</summary>
+public interface ISourceReplacementGuard : IDisposable
+{
+    /// <summary>Removes the original once its output was verified; the notice says what happened.</summary>
+    bool TryRemove(out string notice);
+}
+
+/// <summary>
+/// Default replacement: the original stays open, readable but not writable by others, while it
+/// is processed, and is deleted only while it is still the same single-link file.
+/// </summary>
+public sealed class WindowsSourceReplacementService : ISourceReplacementService
+{
+    /// <inheritdoc />
+    public ISourceReplacementGuard Capture(string sourcePath) => SourceReplacementGuard.Open(sourcePath);
+}
+
+internal sealed class SourceReplacementGuard : ISourceReplacementGuard
+{
+    private readonly string _path;
+    private readonly FileStream _stream;
+
+    private SourceReplacementGuard(string path, FileStream stream, FileIdentitySnapshot identity)
+    {
+        _path = path;
+        _stream = stream;
+        Identity = identity;
+    }
+
+    public FileIdentitySnapshot Identity { get; }
+
+    public static SourceReplacementGuard Open(string path)
+    {
+        var fullPath = Path.GetFullPath(path);
+        PathSafety.RejectReparsePointsInExistingPath(fullPath);
+        var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1);
+        try { return new SourceReplacementGuard(fullPath, stream, FileIdentitySnapshot.Read(stream.SafeFileHandle)); }
+        catch { stream.Dispose(); throw; }
+    }
+
+    public bool TryRemove(out string notice) => TryRemove(Identity, out notice);
+
+    /// <summary>Deletes the file only while it still has the expected identity and a single link.</summary>
+    public bool TryRemove(FileIdentitySnapshot expected, out string notice)
+    {
+        try
+        {
+            var current = FileIdentitySnapshot.Read(_stream.SafeFileHandle);
+            if (current != expected)
+                notice = "Retained because the file changed after it was checked: " + _path;
+            else if (current.NumberOfLinks != 1)
+                notice = "Retained because the file has more than one hard link: " + _path;
+            else
+            {
+                PathSafety.RejectReparsePointsInExistingPath(_path);
+                if (!FileIdentitySnapshot.ReadPath(_path).IsSameFile(current))
+                {
+                    notice = "Retained because another file now stands at its path: " + _path;
+                    return false;
+                }
+                File.Delete(_path);
+                notice = "Removed after the output was verified. Removal is ordinary deletion and is not secure erasure.";
+                return true;
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            notice = "Retained because it could not be removed safely: " + exception.Message;
+        }
+        return false;
+    }
+
+    public void Dispose() => _stream.Dispose();
+}
+
 /// <summary>Sequential executor for a non-overlapping operation plan.</summary>
 public sealed class OperationRunner
 {

@@ -43,3 +43,21 @@ public sealed record OperationPlan(
 
     public IReadOnlyList<OperationWarning> Warnings => ResourceWarnings ?? [];
 }
+
+public enum OperationMode
+{
+    Encrypt,
+    Decrypt
+}
+
+public enum SourceRetention
+{
+    KeepOriginals,
+    ReplaceOriginals
+}
+
+public enum OperationSkipKind
+{
+    Other,
+    ExistingDestination
+}

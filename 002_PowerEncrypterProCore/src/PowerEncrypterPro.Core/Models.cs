@@ -22,3 +22,19 @@ public sealed record OperationWarning(ResourceWarningKind Kind, string Message);
 
 /// <summary>One selected file or directory and its explicitly requested enumeration mode.</summary>
 public sealed record InputSelection(string Path, SelectionKind Kind);
+
+/// <summary>Whether a selection names one file or a folder to enumerate.</summary>
+public enum SelectionKind
+{
+    File,
+    Folder
+}
+
+/// <summary>The resource boundary that an advisory warning concerns.</summary>
+public enum ResourceWarningKind
+{
+    FileCount,
+    LargestFile,
+    TotalInputSize,
+    ExpensiveKdf
+}

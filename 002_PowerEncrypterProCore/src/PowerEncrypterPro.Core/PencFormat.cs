@@ -160,3 +160,17 @@ internal sealed record PencHeader(
         return aad;
     }
 }
+
+public static class PencConstants
+{
+    public const string EncryptedExtension = ".penc";
+}
+
+/// <summary>The data is not a well-formed PENC container, or asks for unsupported parameters.</summary>
+public sealed class PencFormatException(string message) : Exception(message);
+
+/// <summary>The container did not authenticate: a wrong password or altered ciphertext.</summary>
+public sealed class PencAuthenticationException(string message, Exception innerException) : Exception(message, innerException);
+
+/// <summary>The container authenticated, but its plaintext differs from the file it was compared with.</summary>
+public sealed class PencContentMismatchException(string message) : Exception(message);

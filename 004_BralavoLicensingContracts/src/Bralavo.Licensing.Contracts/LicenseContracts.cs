@@ -14,7 +14,12 @@ public enum LicenseState
     InvalidLicense,
     InvalidSignature,
     Expired,
-    GracePeriod
+    GracePeriod,
+    None,
+    MalformedKey,
+    LicenseMissing,
+    Deactivated,
+    ExpiredCachedEntitlement
 }
 
 public enum ReportKind

@@ -2,7 +2,12 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace PowerEncrypterPro.Core;
 
-
+public enum OperationItemStatus
+{
+    Success,
+    Failure,
+    Cancelled
+}
 
 public sealed record OperationItemResult
 {

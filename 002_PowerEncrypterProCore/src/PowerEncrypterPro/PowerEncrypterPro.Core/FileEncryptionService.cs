@@ -620,3 +620,39 @@ public sealed class FileEncryptionService : IFileEncryptionService
       }
    }
 }
+
+/// <summary>Progress of one file, and of the files of a larger job when it has several.</summary>
+public sealed record EncryptionProgress(
+   string CurrentFile,
+   long FileBytesProcessed,
+   long FileLength,
+   int FilesCompleted = 0,
+   int TotalFiles = 1);
+
+/// <summary>Encrypts, decrypts and verifies single files.</summary>
+public interface IFileEncryptionService
+{
+   Task EncryptFileAsync(
+      string sourcePath,
+      string destinationPath,
+      ReadOnlyMemory<char> password,
+      IProgress<EncryptionProgress>? progress = null,
+      CancellationToken cancellationToken = default,
+      IProcessingPause? pause = null);
+
+   Task DecryptFileAsync(
+      string sourcePath,
+      string destinationPath,
+      ReadOnlyMemory<char> password,
+      IProgress<EncryptionProgress>? progress = null,
+      CancellationToken cancellationToken = default,
+      IProcessingPause? pause = null);
+
+   /// <summary>Throws unless the encrypted file authenticates and holds exactly the plaintext file's bytes.</summary>
+   Task VerifyFileAsync(
+      string encryptedPath,
+      string plaintextPath,
+      ReadOnlyMemory<char> password,
+      CancellationToken cancellationToken = default,
+      IProcessingPause? pause = null);
+}

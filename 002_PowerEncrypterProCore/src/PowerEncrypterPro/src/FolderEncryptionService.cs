@@ -107,3 +107,14 @@ public sealed class FolderEncryptionService(IFileEncryptionService files, IStora
         public void Report(T value) => report(value);
     }
 }
+
+/// <summary>The number of files processed, and of files left out because they were already in the target form.</summary>
+public sealed record FolderOperationResult(int Completed, int Excluded);
+
+/// <summary>Encrypts or decrypts a whole folder tree into another folder.</summary>
+public interface IFolderEncryptionService
+{
+    Task<FolderOperationResult> EncryptFolderAsync(string sourceDirectory, string destinationDirectory, ReadOnlyMemory<char> password, IProgress<EncryptionProgress>? progress = null, CancellationToken cancellationToken = default);
+
+    Task<FolderOperationResult> DecryptFolderAsync(string sourceDirectory, string destinationDirectory, ReadOnlyMemory<char> password, IProgress<EncryptionProgress>? progress = null, CancellationToken cancellationToken = default);
+}

@@ -1,6 +1,17 @@
 namespace PowerEncrypterPro.Core;
 
 /// <summary>
+/// Lets long-running work wait at safe points while the user has paused it.
+/// </summary>
+public interface IProcessingPause
+{
+    /// <summary>
+    /// Completes at once unless processing is paused; otherwise when it is resumed.
+    /// </summary>
+    Task WaitWhilePausedAsync(CancellationToken cancellationToken = default);
+}
+
+/// <summary>
 /// Provides cooperative pause semantics for long-running filesystem operations.
 /// </summary>
 public sealed class ProcessingPauseController : IProcessingPause
