@@ -19,20 +19,20 @@ public static class LicenseAccessPolicy
 
     /// <summary>
     /// Whether a requested operation is authorized.
-    /// <see cref="OperationMode.Restore"/> stays available without a current entitlement;
+    /// <see cref="OperationMode.Decrypt"/> stays available without a current entitlement;
     /// every other mode requires <see cref="LicensedCapability.EncryptNewFiles"/>.
     /// </summary>
     public static bool IsOperationAllowed(OperationMode mode, ProductLicenseStatus? status)
     {
-        return mode == OperationMode.Restore || IsAllowed(LicensedCapability.EncryptNewFiles, status);
+        return mode == OperationMode.Decrypt || IsAllowed(LicensedCapability.EncryptNewFiles, status);
     }
 
     /// <summary>
     /// Authorization for startup requests: only a requested
-    /// <see cref="OperationMode.Backup"/> requires <see cref="LicensedCapability.EncryptNewFiles"/>.
+    /// <see cref="OperationMode.Encrypt"/> requires <see cref="LicensedCapability.EncryptNewFiles"/>.
     /// </summary>
     public static bool IsStartupAllowed(StartupLaunchRequest request, ProductLicenseStatus? status)
     {
-        return request.RequestedMode != OperationMode.Backup || IsAllowed(LicensedCapability.EncryptNewFiles, status);
+        return request.RequestedMode != OperationMode.Encrypt || IsAllowed(LicensedCapability.EncryptNewFiles, status);
     }
 }

@@ -79,7 +79,7 @@ public sealed class ProductionLicenseService : IProductLicenseService
                 MajorVersion: PowerEncrypterLicenseProduct.MajorVersion,
                 DeviceId: deviceId,
                 ApplicationVersion: _options.ApplicationVersion,
-                SubmittedCustomerEmail: NormalizeEmail(customerEmail)), cancellationToken).ConfigureAwait(false);
+                CustomerEmail: NormalizeEmail(customerEmail)), cancellationToken).ConfigureAwait(false);
             if (!response.Succeeded || response.Entitlement is null)
             {
                 return Result(false, Set(FromResponse(response)), response.Code);
