@@ -153,7 +153,7 @@ internal sealed class RecoveryReviewForm : Form
         _ => "Unsafe or modified"
     };
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         string[] suffixes = ["B", "KB", "MB", "GB", "TB"];
         var value = (double)Math.Max(0, bytes);
