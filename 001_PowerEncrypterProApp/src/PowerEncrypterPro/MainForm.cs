@@ -445,14 +445,15 @@ internal sealed class MainForm : Form
     {
         var files = await DiscoverAsync(cancellationToken);
         if (files is null) return;
-        var results = await Task.Run(() => _verification.VerifyAsync(files, password, false, VerificationProgressReporter(), cancellationToken, _pause), CancellationToken.None);
+        var progress = VerificationProgressReporter();
+        var results = await Task.Run(() => _verification.VerifyAsync(files, password, false, progress, cancellationToken, _pause), CancellationToken.None);
         var approval = results.Where(result => result.Status == EncryptedVerificationStatus.ResourceApprovalRequired).Select(result => result.Path).ToArray();
         if (approval.Length > 0 && MessageBox.Show(this,
                 $"{approval.Length:N0} file(s) ask for Argon2 work above the normal approval threshold (256 MiB memory, 6 iterations, or 8 lanes). " +
                 "Verifying them may take much memory and time. Verify them anyway?",
                 "Resource approval", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
         {
-            var approved = await Task.Run(() => _verification.VerifyAsync(approval, password, true, VerificationProgressReporter(), cancellationToken, _pause), CancellationToken.None);
+            var approved = await Task.Run(() => _verification.VerifyAsync(approval, password, true, progress, cancellationToken, _pause), CancellationToken.None);
             results = results.Where(result => result.Status != EncryptedVerificationStatus.ResourceApprovalRequired).Concat(approved).ToArray();
         }
         foreach (var result in results)
@@ -465,7 +466,8 @@ internal sealed class MainForm : Form
         _redundant = [];
         var files = await DiscoverAsync(cancellationToken);
         if (files is null) return;
-        _redundant = await Task.Run(() => _verification.FindRedundantAsync(files, password, false, VerificationProgressReporter(), cancellationToken, _pause), CancellationToken.None);
+        var progress = VerificationProgressReporter();
+        _redundant = await Task.Run(() => _verification.FindRedundantAsync(files, password, false, progress, cancellationToken, _pause), CancellationToken.None);
         foreach (var result in _redundant)
             AddResult(result.Status.ToString(), result.EncryptedPath, result.PlaintextPath, result.Message);
         _status.Text = $"{_redundant.Count(result => result.Status == RedundantCopyStatus.Identical):N0} plaintext file(s) have an identical verified .penc copy.";
