@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using PowerEncrypterPro.Core;
 
 namespace PowerEncrypterPro.Tests;
@@ -26,7 +27,7 @@ internal sealed class TestFolder : IDisposable
     {
         var path = Combine(relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, Random.Shared.GetItems<byte>(Enumerable.Range(0, 256).Select(i => (byte)i).ToArray(), length));
+        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(length));
         return path;
     }
 
