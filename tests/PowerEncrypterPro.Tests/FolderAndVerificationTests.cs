@@ -32,9 +32,12 @@ public sealed class FolderAndVerificationTests
 
         var existing = await Assert.ThrowsAsync<IOException>(() => service.EncryptFolderAsync(folder.Combine("tree"), folder.Combine("enc"), TestFolder.Password));
         var overlap = await Assert.ThrowsAsync<IOException>(() => service.EncryptFolderAsync(folder.Combine("tree"), folder.Combine("tree/enc"), TestFolder.Password));
+        var driveRoot = await Assert.ThrowsAsync<IOException>(() => new FolderEncryptionService(folder.Files, new OperationTests.FixedSpace(0))
+            .EncryptFolderAsync(folder.Combine("tree"), Path.GetPathRoot(folder.Root)!, TestFolder.Password));
 
         Assert.StartsWith("The destination already exists", existing.Message);
         Assert.Equal("Source and destination directories must not overlap.", overlap.Message);
+        Assert.Equal(overlap.Message, driveRoot.Message);
         Assert.Single(Directory.EnumerateFiles(folder.Combine("enc")));
         Assert.False(Directory.Exists(folder.Combine("tree/enc")));
     }

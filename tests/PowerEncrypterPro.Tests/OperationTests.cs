@@ -165,7 +165,7 @@ public sealed class OperationTests
         File.WriteAllBytes(path, bytes);
     }
 
-    private sealed class FixedSpace(long available) : IStorageSpaceProvider
+    internal sealed class FixedSpace(long available) : IStorageSpaceProvider
     {
         public long GetAvailableBytes(string path) => available;
     }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Runtime.Versioning;
 
@@ -12,8 +13,19 @@ public sealed class DriveStorageSpaceProvider : IStorageSpaceProvider
     {
         var fullPath = Path.GetFullPath(path);
         var root = Path.GetPathRoot(fullPath) ?? throw new IOException("Output path has no drive root.");
+        // DriveInfo takes drive letters only; a network share (\\server\share\) is asked directly.
+        if (root.StartsWith(@"\\", StringComparison.Ordinal))
+        {
+            if (!GetDiskFreeSpaceEx(root, out var available, out _, out _))
+                throw new IOException("Available space could not be read for " + root + ": " + Marshal.GetLastPInvokeErrorMessage());
+            return (long)available;
+        }
         return new DriveInfo(root).AvailableFreeSpace;
     }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetDiskFreeSpaceEx(string directoryName, out ulong freeBytesAvailable, out ulong totalNumberOfBytes, out ulong totalNumberOfFreeBytes);
 }
 
 /// <summary>Reports the free space available for new files at a path.</summary>
@@ -218,9 +230,9 @@ public sealed class OperationRunner
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                if (outputCommittedByThisRun)
-                    DeleteUnverifiedOutput(item.DestinationPath);
-                results.Add(new OperationItemResult(item.SourcePath, item.DestinationPath, OperationItemStatus.Cancelled, "Cancelled by the user.", false));
+                var deleteFailure = outputCommittedByThisRun ? DeleteUnverifiedOutput(item.DestinationPath) : null;
+                results.Add(new OperationItemResult(item.SourcePath, item.DestinationPath, OperationItemStatus.Cancelled,
+                    deleteFailure is null ? "Cancelled by the user." : "Cancelled by the user. Cleanup also failed: " + deleteFailure, false));
                 AddCancelled(plan.Files, index + 1, results);
                 break;
             }

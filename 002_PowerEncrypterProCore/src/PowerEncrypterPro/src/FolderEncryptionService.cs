@@ -88,8 +88,8 @@ public sealed class FolderEncryptionService(IFileEncryptionService files, IStora
     }
     private static void RejectOverlap(string source, string destination)
     {
-        var a = source + Path.DirectorySeparatorChar;
-        var b = destination + Path.DirectorySeparatorChar;
+        var a = Path.EndsInDirectorySeparator(source) ? source : source + Path.DirectorySeparatorChar;
+        var b = Path.EndsInDirectorySeparator(destination) ? destination : destination + Path.DirectorySeparatorChar;
         var comparison = StringComparison.OrdinalIgnoreCase;
         if (string.Equals(source, destination, comparison) || b.StartsWith(a, comparison) || a.StartsWith(b, comparison)) throw new IOException("Source and destination directories must not overlap.");
     }
