@@ -42,8 +42,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
          temporaryPath = recovery.TemporaryPath;
          if (pause is not null) await pause.WaitWhilePausedAsync(cancellationToken);
          key = await Argon2KeyDeriver.DeriveAsync(password, header.Salt, header.Kdf, cancellationToken);
-         FileStream output = OpenTemporary(temporaryPath);
-         await using (output)
+         await using (var output = OpenTemporary(temporaryPath))
          {
             _recoveryJournal.MarkTemporaryCreated(recovery, output);
             await output.WriteAsync(header.Encoded, cancellationToken);
@@ -75,9 +74,9 @@ public sealed class FileEncryptionService : IFileEncryptionService
    {
       var paths = ValidatePaths(sourcePath, destinationPath, expectEncryptedSource: true);
       await using var input = OpenInput(paths.Source);
-      if (input.Length < 84)
+      if (input.Length < PencHeader.Size)
          throw new PencFormatException("The encrypted file is shorter than the PENC header.");
-      var headerBytes = new byte[84];
+      var headerBytes = new byte[PencHeader.Size];
       await ReadExactlyAsync(input, headerBytes, cancellationToken);
       var header = PencHeader.Parse(headerBytes);
       if (input.Length != header.ExpectedContainerLength())
@@ -94,8 +93,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
          temporaryPath = recovery.TemporaryPath;
          if (pause is not null) await pause.WaitWhilePausedAsync(cancellationToken);
          key = await Argon2KeyDeriver.DeriveAsync(password, header.Salt, header.Kdf, cancellationToken);
-         FileStream output = OpenTemporary(temporaryPath);
-         await using (output)
+         await using (var output = OpenTemporary(temporaryPath))
          {
             _recoveryJournal.MarkTemporaryCreated(recovery, output);
             await DecryptContentsAsync(input, output, paths.Source, header, key, progress, cancellationToken, pause);
@@ -133,9 +131,9 @@ public sealed class FileEncryptionService : IFileEncryptionService
       PathSafety.RejectReparsePointsInExistingPath(plaintext);
 
       await using var input = OpenInput(encrypted);
-      if (input.Length < 84)
+      if (input.Length < PencHeader.Size)
          throw new PencFormatException("The encrypted file is shorter than the PENC header.");
-      var headerBytes = new byte[84];
+      var headerBytes = new byte[PencHeader.Size];
       await ReadExactlyAsync(input, headerBytes, cancellationToken);
       var header = PencHeader.Parse(headerBytes);
       if (input.Length != header.ExpectedContainerLength())
@@ -227,9 +225,9 @@ public sealed class FileEncryptionService : IFileEncryptionService
 
    private static async Task<PencHeader> ReadValidatedHeaderAsync(FileStream input, CancellationToken cancellationToken)
    {
-      if (input.Length < 84)
+      if (input.Length < PencHeader.Size)
          throw new PencFormatException("The encrypted file is shorter than the PENC header.");
-      var headerBytes = new byte[84];
+      var headerBytes = new byte[PencHeader.Size];
       await ReadExactlyAsync(input, headerBytes, cancellationToken);
       var header = PencHeader.Parse(headerBytes);
       if (input.Length != header.ExpectedContainerLength())
@@ -260,7 +258,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
             cancellationToken.ThrowIfCancellationRequested();
             var wanted = (int)Math.Min(header.ChunkSize, header.OriginalLength - processed);
             await ReadExactlyAsync(input, plaintextBuffer.AsMemory(0, wanted), cancellationToken);
-            var tag = new byte[16];
+            var tag = new byte[PencHeader.TagSize];
             aes.Encrypt(
                header.CreateNonce(chunkIndex),
                plaintextBuffer.AsSpan(0, wanted),
@@ -314,7 +312,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
             var expected = (int)Math.Min(header.ChunkSize, header.OriginalLength - processed);
             if (length != expected) throw new PencFormatException("An encrypted chunk length is invalid.");
             await ReadExactlyAsync(input, ciphertextBuffer.AsMemory(0, length), cancellationToken);
-            var tag = new byte[16];
+            var tag = new byte[PencHeader.TagSize];
             await ReadExactlyAsync(input, tag, cancellationToken);
             try
             {
@@ -371,7 +369,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
             var expectedLength = (int)Math.Min(header.ChunkSize, header.OriginalLength - processed);
             if (length != expectedLength) throw new PencFormatException("An encrypted chunk length is invalid.");
             await ReadExactlyAsync(input, ciphertextBuffer.AsMemory(0, length), cancellationToken);
-            var tag = new byte[16];
+            var tag = new byte[PencHeader.TagSize];
             await ReadExactlyAsync(input, tag, cancellationToken);
             try
             {
@@ -431,7 +429,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
             var expectedLength = (int)Math.Min(header.ChunkSize, header.OriginalLength - processed);
             if (length != expectedLength) throw new PencFormatException("An encrypted chunk length is invalid.");
             await ReadExactlyAsync(input, ciphertextBuffer.AsMemory(0, length), cancellationToken);
-            var tag = new byte[16];
+            var tag = new byte[PencHeader.TagSize];
             await ReadExactlyAsync(input, tag, cancellationToken);
             try
             {
@@ -460,7 +458,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
 
    private static async Task WriteFinalRecordAsync(Stream output, PencHeader header, AesGcm aes, ulong chunkCount, CancellationToken cancellationToken)
    {
-      var tag = new byte[16];
+      var tag = new byte[PencHeader.TagSize];
       aes.Encrypt(
          header.CreateNonce(ulong.MaxValue),
          ReadOnlySpan<byte>.Empty,
@@ -515,7 +513,7 @@ public sealed class FileEncryptionService : IFileEncryptionService
       // also performed without replacing an existing destination.
       if (File.Exists(destination) || Directory.Exists(destination))
          throw new IOException("The destination already exists: " + destination);
-      if (expectEncryptedSource && !source.EndsWith(".penc", StringComparison.OrdinalIgnoreCase))
+      if (expectEncryptedSource && !source.EndsWith(PencConstants.EncryptedExtension, StringComparison.OrdinalIgnoreCase))
          throw new PencFormatException("Encrypted source files must use the .penc extension.");
       if (Path.GetDirectoryName(destination) is null) throw new IOException("Destination has no parent directory.");
       return (source, destination);

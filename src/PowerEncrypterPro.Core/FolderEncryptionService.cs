@@ -5,7 +5,6 @@ namespace PowerEncrypterPro.Core;
 /// <summary>Deterministic recursion boundary for directory jobs.</summary>
 public sealed class FolderEncryptionService(IFileEncryptionService files, IStorageSpaceProvider? storage = null) : IFolderEncryptionService
 {
-    private const string ArtifactExtension = ".penc";
     private const int MaximumCandidateFiles = 100000;
 
     private readonly IFileEncryptionService _files = files;
@@ -24,17 +23,17 @@ public sealed class FolderEncryptionService(IFileEncryptionService files, IStora
         var destination = NormalizeDirectory(destinationDirectory);
         if (!Directory.Exists(source)) throw new DirectoryNotFoundException(source);
         RejectOverlap(source, destination);
-        var plans = new List<(string Input, string Output, long SourceBytes)>();
+        var plans = new List<(string Input, string Output, long OutputBytes)>();
         var excluded = 0;
         var examined = 0;
         foreach (var input in EnumerateSafeFiles(source))
         {
             // Candidate walk is bounded so an enormous or hostile tree cannot pin the worker.
             if (++examined > MaximumCandidateFiles) throw new IOException($"The folder exceeds the safety limit of {MaximumCandidateFiles:N0} candidate files.");
-            var artifact = input.EndsWith(ArtifactExtension, StringComparison.OrdinalIgnoreCase);
-            if (encrypt == artifact) { excluded++; continue; }
+            var encrypted = input.EndsWith(PencConstants.EncryptedExtension, StringComparison.OrdinalIgnoreCase);
+            if (encrypt == encrypted) { excluded++; continue; }
             var relative = Path.GetRelativePath(source, input);
-            var name = encrypt ? relative + ArtifactExtension : relative[..^ArtifactExtension.Length];
+            var name = encrypt ? relative + PencConstants.EncryptedExtension : relative[..^PencConstants.EncryptedExtension.Length];
             var output = Path.Combine(destination, name);
             var estimated = encrypt ? PencSizeEstimator.EstimateEncryptedLength(new FileInfo(input).Length, 1048576) : (await PencFileInspector.InspectAsync(input, cancellationToken)).OriginalLength;
             plans.Add((input, output, estimated));
@@ -45,7 +44,7 @@ public sealed class FolderEncryptionService(IFileEncryptionService files, IStora
         if (collision != default) throw new IOException($"The destination already exists: {collision.Output}");
         foreach (var requirement in plans.GroupBy(plan => Path.GetPathRoot(plan.Output), StringComparer.OrdinalIgnoreCase))
         {
-            var required = SumBounded(requirement.Select(plan => plan.SourceBytes));
+            var required = SumBounded(requirement.Select(plan => plan.OutputBytes));
             var available = _storage.GetAvailableBytes(requirement.First().Output);
             if (available < required) throw new IOException($"Insufficient disk space. Approximately {required:N0} bytes are required; {available:N0} are available.");
         }
@@ -53,7 +52,7 @@ public sealed class FolderEncryptionService(IFileEncryptionService files, IStora
         foreach (var plan in plans)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (_storage.GetAvailableBytes(plan.Output) < plan.SourceBytes) throw new IOException($"Insufficient disk space before processing {plan.Input}.");
+            if (_storage.GetAvailableBytes(plan.Output) < plan.OutputBytes) throw new IOException($"Insufficient disk space before processing {plan.Input}.");
             IProgress<EncryptionProgress>? inner = progress is null ? null : new InlineProgress<EncryptionProgress>(p => progress.Report(p with { FilesCompleted = completed, TotalFiles = plans.Count }));
             if (encrypt) await _files.EncryptFileAsync(plan.Input, plan.Output, password, inner, cancellationToken);
             else await _files.DecryptFileAsync(plan.Input, plan.Output, password, inner, cancellationToken);
@@ -88,10 +87,10 @@ public sealed class FolderEncryptionService(IFileEncryptionService files, IStora
     }
     private static void RejectOverlap(string source, string destination)
     {
-        var a = Path.EndsInDirectorySeparator(source) ? source : source + Path.DirectorySeparatorChar;
-        var b = Path.EndsInDirectorySeparator(destination) ? destination : destination + Path.DirectorySeparatorChar;
+        var sourcePrefix = Path.EndsInDirectorySeparator(source) ? source : source + Path.DirectorySeparatorChar;
+        var destinationPrefix = Path.EndsInDirectorySeparator(destination) ? destination : destination + Path.DirectorySeparatorChar;
         var comparison = StringComparison.OrdinalIgnoreCase;
-        if (string.Equals(source, destination, comparison) || b.StartsWith(a, comparison) || a.StartsWith(b, comparison)) throw new IOException("Source and destination directories must not overlap.");
+        if (string.Equals(source, destination, comparison) || destinationPrefix.StartsWith(sourcePrefix, comparison) || sourcePrefix.StartsWith(destinationPrefix, comparison)) throw new IOException("Source and destination directories must not overlap.");
     }
 
     /// <summary>Saturates the sum instead of wrapping arithmetic on untrusted metadata.</summary>

@@ -1,7 +1,5 @@
 namespace PowerEncrypterPro.Core;
 
-using System.Diagnostics.CodeAnalysis;
-
 public sealed record OperationRequest(
     OperationMode Mode,
     IReadOnlyCollection<InputSelection> Selections,
@@ -11,7 +9,6 @@ public sealed record OperationRequest(
     SourceRetention Retention = SourceRetention.KeepOriginals,
     ResourceWarningThresholds? WarningThresholds = null);
 
-[SuppressMessage("Design", "CA1715:Identifiers should have correct prefix", Justification = "Core OperationPlan consistently models planned source/destination file pairs.")]
 public sealed record PlannedFile(
     string SourcePath,
     string DestinationPath,

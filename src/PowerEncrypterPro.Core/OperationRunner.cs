@@ -211,10 +211,7 @@ public sealed class OperationRunner
                 var replaced = false;
                 string? sourceSecurityNotice;
                 if (sourceGuard is not null)
-                {
-                    replaced = sourceGuard.TryRemove(out var replacementNotice);
-                    sourceSecurityNotice = replacementNotice;
-                }
+                    replaced = sourceGuard.TryRemove(out sourceSecurityNotice);
                 else
                     sourceSecurityNotice = "Original preserved by user choice.";
 

@@ -1,23 +1,10 @@
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
 namespace PowerEncrypterPro.Core;
 
-public sealed record OperationSummary
+public sealed record OperationSummary(IReadOnlyList<OperationItemResult> Results, IReadOnlyList<OperationSkip> Skips)
 {
-    public OperationSummary(IReadOnlyList<OperationItemResult> Results, IReadOnlyList<OperationSkip> Skips)
-    {
-        this.Results = Results;
-        this.Skips = Skips;
-    }
-
-    [field: MaybeNull]
-    public IReadOnlyList<OperationItemResult> Results { get; init; }
-
-    [field: MaybeNull]
-    public IReadOnlyList<OperationSkip> Skips { get; init; }
-
     public int Successful => Results.Count(x => x.Status == OperationItemStatus.Success);
 
     public int Failed => Results.Count(x => x.Status == OperationItemStatus.Failure);
